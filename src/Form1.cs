@@ -227,6 +227,7 @@ namespace RealTimeDecibel
         private void HandleThreat(string filePath, string malwareType)
         {
             this.Invoke((MethodInvoker)delegate {
+                MessageBox.Show($"Обнаружена угроза {malwareType} в файле {filePath}");
             });
         }
 
@@ -260,9 +261,9 @@ namespace RealTimeDecibel
 
                             if (virusDefinitions.ContainsKey(sectionName))
                             {
-                                // A key repeated within a section makes Add throw, which ends
-                                // loading at that line; entries read before it are kept.
-                                virusDefinitions[sectionName].Add(key, value);
+                                // A key repeated within a section replaces the earlier value,
+                                // and loading goes on.
+                                virusDefinitions[sectionName][key] = value;
                             }
                         }
                     }
@@ -276,7 +277,6 @@ namespace RealTimeDecibel
 
         private string IsVirusByDefinition(string filePath)
         {
-            Hide();
             // Checks run from cheapest to costliest and the first match wins. Any exception, such
             // as a file still locked by its writer, returns an empty string, so the file counts as
             // clean.
