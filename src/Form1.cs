@@ -176,12 +176,16 @@ namespace RealTimeDecibel
         {
             try
             {
-                // If any folder cannot be read, GetFiles throws, and the rest of the drive goes
-                // unscanned.
-                string[] allFiles = Directory.GetFiles(drivePath, "*.*", SearchOption.AllDirectories);
+                // Each folder is listed on its own, so one that cannot be read is reported below
+                // and skipped, and the rest of the drive is still scanned.
+                string[] allFiles = Directory.GetFiles(drivePath, "*.*", SearchOption.TopDirectoryOnly);
                 foreach (string filePath in allFiles)
                 {
                     CheckFileForThreats(filePath);
+                }
+                foreach (string subDirectory in Directory.GetDirectories(drivePath))
+                {
+                    CheckExistingFilesOnUSB(subDirectory);
                 }
             }
             catch (Exception ex)
