@@ -120,5 +120,35 @@ namespace RealTimeDecibel.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ScansAndWatchesAnAttachedVolumeOnlyWithUsbOn()
+        {
+            string usbOn = NewFolder(), usbOff = NewFolder(), volume = NewFolder(), mountPoint = NewFolder();
+            Directory.CreateDirectory(Path.Combine(usbOn, "Settings", "Usb"));
+            File.WriteAllText(Path.Combine(usbOn, "Settings", "Usb", "On"), "");
+            File.WriteAllText(Path.Combine(usbOn, "Database.dll"), "file = bad.exe = Trojan.File\n");
+            File.Copy(Path.Combine(usbOn, "Database.dll"), Path.Combine(usbOff, "Database.dll"));
+            Directory.CreateDirectory(Path.Combine(volume, "sub"));
+            File.WriteAllText(Path.Combine(volume, "sub", "bad.exe"), "");
+            using (var withUsb = Start(usbOn, NewFolder()))
+            using (var withoutUsb = Start(usbOff, NewFolder()))
+            {
+                try
+                {
+                    Run("mount", "--bind " + volume + " " + mountPoint);
+                    Assert.True(WaitForLine(usbOn, Path.Combine(mountPoint, "sub", "bad.exe"), "Trojan.File"));
+                    File.WriteAllText(Path.Combine(mountPoint, "bad.exe"), "");
+                    Assert.True(WaitForLine(usbOn, Path.Combine(mountPoint, "bad.exe"), "Trojan.File"));
+                    Assert.DoesNotContain(mountPoint, Quarantine(usbOff));
+                }
+                finally
+                {
+                    Run("umount", mountPoint);
+                    withUsb.Kill();
+                    withoutUsb.Kill();
+                }
+            }
+        }
     }
 }
