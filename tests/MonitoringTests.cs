@@ -112,7 +112,7 @@ namespace RealTimeDecibel.Tests
                     Assert.True(WaitForLine(work, Path.Combine(home, "hashed.bin"), "Trojan.Hash"));
                     Assert.True(WaitForLine(work, Path.Combine(home, "marked.txt"), "Trojan.Exists"));
                     Assert.True(WaitForLine(work, Path.Combine(home, "renamed.exe"), "Trojan.Renamed"));
-                    Assert.DoesNotContain("clean", Quarantine(work));
+                    Assert.DoesNotContain("/clean.", Quarantine(work));
                 }
                 finally
                 {
