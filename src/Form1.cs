@@ -8,6 +8,7 @@ using System.Management;
 using Microsoft.Win32;
 using RealTimeDecibel.Properties;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using System.Resources;
 using System.Drawing;
@@ -336,6 +337,9 @@ namespace RealTimeDecibel
             }
         }
 
+        // Watcher threads and a drive scan may find threats at once; recording one at a time
+        // keeps an append from failing on the log while another call reads it.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RecordThreat(string filePath, string malwareType)
         {
             try
