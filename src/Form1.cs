@@ -97,6 +97,7 @@ namespace RealTimeDecibel
                     };
 
                     watcher.Created += OnFileCreated;
+                    watcher.Changed += OnFileCreated;
                     watcher.Renamed += OnFileRenamed;
 
                     directoryWatchers.Add(watcher);
@@ -164,6 +165,7 @@ namespace RealTimeDecibel
                 };
 
                 watcher.Created += OnFileCreated;
+                watcher.Changed += OnFileCreated;
                 watcher.Renamed += OnFileRenamed;
                 directoryWatchers.Add(watcher);
 
@@ -284,7 +286,7 @@ namespace RealTimeDecibel
         {
             // Checks run from cheapest to costliest and the first match wins. Any exception, such
             // as a file still locked by its writer, returns an empty string, so the file counts as
-            // clean.
+            // clean until a change to it is checked again.
             try
             {
                 // Проверяем полный путь

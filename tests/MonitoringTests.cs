@@ -98,11 +98,14 @@ namespace RealTimeDecibel.Tests
             {
                 try
                 {
+                    // Created is checked while this file is still empty; its content comes later.
+                    using (var writer = File.CreateText(Path.Combine(home, "hashed.bin")))
+                    {
+                        Thread.Sleep(1000);
+                        writer.Write(hashed);
+                    }
                     File.WriteAllText(Path.Combine(home, "clean.txt"), "clean");
                     File.WriteAllText(listedPath, "");
-                    // Content is written outside HOME and moved in, so the check sees all of it.
-                    File.WriteAllText(Path.Combine(stage, "hashed.bin"), hashed);
-                    File.Move(Path.Combine(stage, "hashed.bin"), Path.Combine(home, "hashed.bin"));
                     File.WriteAllText(Path.Combine(stage, "marked.txt"), "has an EVIL MARKER inside");
                     File.Move(Path.Combine(stage, "marked.txt"), Path.Combine(home, "marked.txt"));
                     File.WriteAllText(Path.Combine(home, "clean.tmp"), "clean");
