@@ -46,11 +46,13 @@ namespace RealTimeDecibel.Tests
             return false;
         }
 
-        // Starts RealTimeDecibel.exe under mono, then writes HOME/Downloads/bad.exe (listed in the
-        // work folder's Database.dll as Trojan.File) again until its line shows the watchers run.
+        // Starts RealTimeDecibel.exe under mono without root's rights to pass file modes, then
+        // writes HOME/Downloads/bad.exe (listed in the work folder's Database.dll as Trojan.File)
+        // again until its line shows the watchers run.
         private static Process Start(string work, string home)
         {
-            var info = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RealTimeDecibel.exe"))
+            string rights = "-dac_override,-dac_read_search";
+            var info = new ProcessStartInfo("setpriv", $"--inh-caps={rights} --bounding-set={rights} mono " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RealTimeDecibel.exe"))
             {
                 WorkingDirectory = work,
                 UseShellExecute = false
@@ -134,6 +136,8 @@ namespace RealTimeDecibel.Tests
             File.Copy(Path.Combine(usbOn, "Database.dll"), Path.Combine(usbOff, "Database.dll"));
             Directory.CreateDirectory(Path.Combine(volume, "sub"));
             File.WriteAllText(Path.Combine(volume, "sub", "bad.exe"), "");
+            Directory.CreateDirectory(Path.Combine(volume, "locked"));
+            Run("chmod", "000 " + Path.Combine(volume, "locked"));
             using (var withUsb = Start(usbOn, NewFolder()))
             using (var withoutUsb = Start(usbOff, NewFolder()))
             {
