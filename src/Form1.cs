@@ -155,6 +155,13 @@ namespace RealTimeDecibel
         {
             if (Directory.Exists(drivePath))
             {
+                // A drive attached again at the same path replaces the watcher left from before.
+                foreach (var oldWatcher in directoryWatchers.Where(w => w.Path == drivePath).ToList())
+                {
+                    oldWatcher.Dispose();
+                    directoryWatchers.Remove(oldWatcher);
+                }
+
                 var watcher = new FileSystemWatcher
                 {
                     Path = drivePath,
