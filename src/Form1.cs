@@ -13,6 +13,7 @@ using System.Xml.Serialization;
 using System.Resources;
 using System.Drawing;
 using System.Security.Principal;
+using System.Threading.Tasks;
 
 namespace RealTimeDecibel
 {
@@ -177,8 +178,8 @@ namespace RealTimeDecibel
                 directoryWatchers.Add(watcher);
 
                 // The watcher is started before the scan, so files written during the scan are
-                // still caught.
-                CheckExistingFilesOnUSB(drivePath);
+                // still caught. The scan runs on a pool thread and leaves the message loop free.
+                Task.Run(() => CheckExistingFilesOnUSB(drivePath));
             }
         }
 
