@@ -189,8 +189,7 @@ namespace RealTimeDecibel
             {
                 // Each folder is listed on its own, so one that cannot be read is reported below
                 // and skipped, and the rest of the drive is still scanned.
-                string[] allFiles = Directory.GetFiles(drivePath, "*.*", SearchOption.TopDirectoryOnly);
-                foreach (string filePath in allFiles)
+                foreach (string filePath in Directory.GetFiles(drivePath, "*.*", SearchOption.TopDirectoryOnly))
                 {
                     CheckFileForThreats(filePath);
                 }
@@ -260,8 +259,7 @@ namespace RealTimeDecibel
             {
                 if (File.Exists("Database.dll"))
                 {
-                    var lines = File.ReadAllLines("Database.dll");
-                    foreach (var line in lines)
+                    foreach (var line in File.ReadAllLines("Database.dll"))
                     {
                         // Each line must read "section = key = value" with exactly those spaced
                         // equals signs; "file = a.exe = Name" gives section "file", key "a.exe",
