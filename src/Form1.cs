@@ -223,7 +223,7 @@ namespace RealTimeDecibel
                 // runs; both cases fail this test.
                 if (File.Exists(filePath))
                 {
-                    string malwareType = IsVirusByDefinition(filePath);
+                    string malwareType = GetMalwareTypeByDefinition(filePath);
 
                     if (!string.IsNullOrEmpty(malwareType))
                     {
@@ -288,7 +288,7 @@ namespace RealTimeDecibel
             }
         }
 
-        private string IsVirusByDefinition(string filePath)
+        private string GetMalwareTypeByDefinition(string filePath)
         {
             // Checks run from cheapest to costliest and the first match wins. Any exception, such
             // as a file still locked by its writer, returns an empty string, so the file counts as
